@@ -117,8 +117,8 @@ namespace S7.DataLink.Core.Context
                     return;
                 }
 
-                // Non-signal jobs with equal intervals share one trigger. A signal trigger can
-                // match here too, since IsTrigger compares only the interval.
+                // Non-signal jobs with equal intervals share one trigger. A signal trigger never
+                // matches, since IsTrigger is false for it.
                 var existingTrigger = _triggers.FirstOrDefault(x => x.IsTrigger(job.Interval));
                 if (existingTrigger is null)
                 {

@@ -37,7 +37,7 @@ namespace S7.DataLink.Core.Models
 
         public bool IsTrigger(TimeSpan interval)
         {
-            return interval.Equals(_interval);
+            return !_isSignal && interval.Equals(_interval);
         }
 
         public bool HasDataJob(string jobName)
