@@ -83,8 +83,9 @@ namespace PlcSimulator
                     var bit = (sbyte)header[8];
                     var count = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(9));
                     var data = new byte[count];
+                    var isRead = header[0] == 1;
 
-                    if (header[0] == 1)
+                    if (isRead)
                     {
                         Read(area, number, start, data);
                     }
@@ -94,9 +95,13 @@ namespace PlcSimulator
                         Write(area, number, start, bit, data);
                     }
 
-                    var reply = new byte[2 + (header[0] == 1 ? count : 0)];
+                    var reply = new byte[2 + (isRead ? count : 0)];
                     BinaryPrimitives.WriteUInt16BigEndian(reply, count);
-                    data.AsSpan(0, reply.Length - 2).CopyTo(reply.AsSpan(2));
+                    if (isRead)
+                    {
+                        data.CopyTo(reply, 2);
+                    }
+
                     await stream.WriteAsync(reply);
                 }
             }
@@ -106,6 +111,11 @@ namespace PlcSimulator
             }
             finally
             {
+                lock (_clients)
+                {
+                    _clients.Remove(client);
+                }
+
                 client.Dispose();
             }
         }

@@ -75,10 +75,10 @@ namespace S7.Net
         /// <summary>
         /// 写入值；bitAdr 不为 -1 时只改写该位
         /// </summary>
-        public async Task WriteAsync(DataType dataType, int db, int startByteAdr, object value, int bitAdr = -1, CancellationToken cancellationToken = default)
+        public Task WriteAsync(DataType dataType, int db, int startByteAdr, object value, int bitAdr = -1, CancellationToken cancellationToken = default)
         {
             var bytes = ToBytes(bitAdr >= 0 ? Convert.ToBoolean(value) : value);
-            await RequestAsync(WriteOperation, dataType, db, startByteAdr, bitAdr, bytes, bytes.Length, cancellationToken);
+            return RequestAsync(WriteOperation, dataType, db, startByteAdr, bitAdr, bytes, bytes.Length, cancellationToken);
         }
 
         /// <summary>
