@@ -1,5 +1,6 @@
 using S7.DataLink.Core.Exceptions;
 using S7.DataLink.Core.Interfaces;
+using S7.DataLink.Core.Interfaces.Internal;
 using System.Diagnostics.CodeAnalysis;
 
 namespace S7.DataLink.Core
@@ -14,7 +15,7 @@ namespace S7.DataLink.Core
         /// removing set.
         /// </summary>
         private readonly object _syncRoot = new object();
-        private readonly Dictionary<string, Interfaces.Internal.IDataSchedulerClient> _schedulers = [];
+        private readonly Dictionary<string, IDataSchedulerClient> _schedulers = [];
         private readonly HashSet<string> _removingSchedulers = [];
 
         /// <summary>
@@ -22,7 +23,7 @@ namespace S7.DataLink.Core
         /// </summary>
         /// <param name="name">调度器名称</param>
         /// <returns>调度器对象</returns>
-        public Interfaces.IDataScheduler GetScheduler(string name)
+        public IDataScheduler GetScheduler(string name)
         {
             lock (_syncRoot)
             {
@@ -38,7 +39,7 @@ namespace S7.DataLink.Core
         /// <param name="name">调度器名称</param>
         /// <param name="scheduler">调度器对象</param>
         /// <returns></returns>
-        public bool TryGetScheduler(string name, [NotNullWhen(true)] out Interfaces.IDataScheduler? scheduler)
+        public bool TryGetScheduler(string name, [NotNullWhen(true)] out IDataScheduler? scheduler)
         {
             lock (_syncRoot)
             {
@@ -72,7 +73,7 @@ namespace S7.DataLink.Core
         /// <param name="config">调度器配置</param>
         /// <returns></returns>
         /// <exception cref="DataLinkException"></exception>
-        public Interfaces.IDataScheduler AddScheduler(DataSchedulerConfig config)
+        public IDataScheduler AddScheduler(DataSchedulerConfig config)
         {
             // The scheduler is built outside the lock because Build validates the config and may
             // throw before any state changes.
@@ -114,7 +115,7 @@ namespace S7.DataLink.Core
         /// <returns></returns>
         public async Task<bool> RemoveSchedulerAsync(string name)
         {
-            Interfaces.Internal.IDataSchedulerClient client;
+            IDataSchedulerClient client;
 
             lock (_syncRoot)
             {
