@@ -54,7 +54,7 @@ namespace S7.DataLink.Core
         /// 获取轮询任务服务
         /// </summary>
         /// <param name="jobType">轮询任务类型</param>
-        internal static IPollingJob GetPolingJobService(Type jobType)
+        internal static IPollingJob GetPollingJobService(Type jobType)
         {
             // Before UseS7DataLink runs, or for job types the container does not register, the job
             // is created with Activator. That needs a public parameterless constructor.

@@ -33,7 +33,7 @@ namespace S7.DataLink.Core.Client
             JobType = jobType;
 
             // A single job instance is resolved once and reused for every run of this client.
-            _job = ServiceCollectionExtensions.GetPolingJobService(jobType);
+            _job = ServiceCollectionExtensions.GetPollingJobService(jobType);
         }
 
         public void SetSchedulerName(string schedulerName)
